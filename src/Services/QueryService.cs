@@ -783,7 +783,7 @@ public sealed class QueryService
     /// Her ana hesabın kümülatif borç−alacak bakiyesi (kuruş); kapanış fişleri hariç.
     /// <paramref name="asOf"/> verilirse, yalnız o tarih ve öncesindeki satırları içerir.
     /// </summary>
-    public Dictionary<string, (string Name, long BalanceKurus)> GetKebirBalances(DateTime? asOf, bool excludeResultTransfers = false)
+    public Dictionary<string, (string Name, long BalanceKurus)> GetKebirBalances(DateTime? asOf = null, bool excludeResultTransfers = false)
     {
         using var con = _db.CreateConnection();
         return QueryKebirBalances(con, asOf, excludeResultTransfers);
