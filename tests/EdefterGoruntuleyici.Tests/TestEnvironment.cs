@@ -1,5 +1,8 @@
 using System.Runtime.CompilerServices;
 
+// The test classes share one documents folder and its {vkn}-{year} databases, so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace EdefterGoruntuleyici.Tests;
 
 /// <summary>
