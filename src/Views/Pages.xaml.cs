@@ -10,11 +10,12 @@ namespace EdefterGoruntuleyici.Views;
 
 /// <summary>
 /// Sayfa şablonlarının (Pages.xaml) olay işleyicileri: bağlamayla yapılamayan küçük işler.
-/// The dictionary is merged through its Source in App.xaml, so the loader creates and fills this
-/// object; the constructor must not call InitializeComponent as well.
+/// App.xaml merges an instance of this class, so the template events reach these handlers.
 /// </summary>
 public partial class Pages : ResourceDictionary
 {
+    public Pages() => InitializeComponent();
+
     /// <summary>Muavin's account box (Tag="search") takes the keyboard focus when the page is shown (Ctrl+F relies on it).</summary>
     private void FocusSearchOnLoad(object sender, RoutedEventArgs e)
     {
