@@ -61,7 +61,7 @@ public static class ExcelExportService
         var dlg = new SaveFileDialog
         {
             Filter = "Excel Çalışma Kitabı (*.xlsx)|*.xlsx",
-            FileName = Sanitize(title) + ".xlsx"
+            FileName = PdfExportService.Sanitize(title) + ".xlsx"
         };
         if (dlg.ShowDialog() != true) return false;
 
@@ -145,13 +145,5 @@ public static class ExcelExportService
             row++;
         }
         return row;
-    }
-
-    private static string Sanitize(string s)
-    {
-        // Invalid file name characters are replaced with '_', so the suggested name can be used in
-        // the dialog.
-        foreach (char c in Path.GetInvalidFileNameChars()) s = s.Replace(c, '_');
-        return s;
     }
 }
