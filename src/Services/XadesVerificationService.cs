@@ -239,15 +239,20 @@ public static class XadesVerificationService
         {
             if (document?.DocumentElement is null || string.IsNullOrEmpty(idValue))
                 return null;
+            XmlElement? found = null;
             foreach (var node in document.GetElementsByTagName("*").Cast<XmlNode>())
             {
                 if (node is not XmlElement elem) continue;
                 var id = elem.GetAttribute("Id");
                 if (id.Length == 0) id = elem.GetAttribute("ID");
                 if (id.Length == 0) id = elem.GetAttribute("id");
-                if (id == idValue) return elem;
+                if (id != idValue) continue;
+                // An Id held by two elements makes the reference ambiguous: the signed one could be
+                // checked while the other is read, so the reference fails as in SignedXml itself.
+                if (found is not null) throw new CryptographicException("Yinelenen Id: " + idValue);
+                found = elem;
             }
-            return base.GetIdElement(document, idValue);
+            return found ?? base.GetIdElement(document, idValue);
         }
     }
 

@@ -176,5 +176,18 @@ public class BeratTests
         b = Assert.Single(q.GetBerats(), x => x.Month == "202401" && x.Type == "Y");
         Assert.Equal(0, b.SignatureOk);
         Assert.Contains("imza bütünlüğü geçersiz", b.SignatureDetail);
+
+        // The signed properties twice under one Id, both inside the signature so the document's
+        // own digest still holds: the reference is ambiguous and the file does not verify.
+        const string endTag = "</xades:SignedProperties>";
+        var text = File.ReadAllText(path);
+        var start = text.IndexOf("<xades:SignedProperties", StringComparison.Ordinal);
+        var end = text.IndexOf(endTag, start, StringComparison.Ordinal) + endTag.Length;
+        var twice = Path.Combine(folder, "yinelenen", BeratName);
+        Directory.CreateDirectory(Path.GetDirectoryName(twice)!);
+        File.WriteAllText(twice, text.Insert(end, text[start..end]));
+        var ambiguous = XadesVerificationService.VerifyFile(twice);
+        Assert.False(ambiguous.Ok);
+        Assert.Contains("imza bütünlüğü geçersiz", ambiguous.Detail);
     }
 }
