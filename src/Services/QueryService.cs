@@ -44,11 +44,12 @@ public sealed class QueryService
             """).ToList();
     }
 
-    public void UpdateBeratSignature(string fileName, XadesVerifyResult result)
+    public int UpdateBeratSignature(string fileName, XadesVerifyResult result)
     {
         using var con = _db.CreateConnection();
-        // Updates every Berat row with this file name. No match leaves the table unchanged.
-        con.Execute(
+        // Updates every Berat row with this file name and returns their count. No match leaves the
+        // table unchanged.
+        return con.Execute(
             """
             UPDATE Berat SET SignatureOk = @ok, SignerSubject = @subj, SignatureDetail = @detail
             WHERE FileName = @fileName
@@ -161,6 +162,7 @@ public sealed class QueryService
         public long? OriginalAmountK { get; set; }
         public string OriginalCurrency { get; set; } = "";
         public string ExchangeRate { get; set; } = "";
+        public long IsDebit { get; set; }
     }
 
     public List<MuavinRow> GetMuavin(
@@ -208,7 +210,7 @@ public sealed class QueryService
                    el.DocumentNumber, el.DocumentRef, el.Comment,
                    CASE WHEN el.IsDebit = 1 THEN el.Amount ELSE 0 END AS DebitK,
                    CASE WHEN el.IsDebit = 0 THEN el.Amount ELSE 0 END AS CreditK,
-                   el.OriginalAmount AS OriginalAmountK, el.OriginalCurrency, el.ExchangeRate
+                   el.OriginalAmount AS OriginalAmountK, el.OriginalCurrency, el.ExchangeRate, el.IsDebit
             FROM EntryLine el
             JOIN Entry e ON e.Id = el.EntryId
             {where}
@@ -305,10 +307,10 @@ public sealed class QueryService
             decimal? balDoviz = null;
             if (origAmt is not null && !string.IsNullOrEmpty(r.OriginalCurrency))
             {
-                // The foreign amount takes the line's side. A line with a nonzero debit adds it,
-                // and any other line subtracts it. Example: debit USD 100.00 then credit USD 40.00
-                // gives a USD balance of 60.00.
-                var isDebit = r.DebitK != 0;
+                // The foreign amount takes the line's side, as in the opening and prior sums: a
+                // debit line adds it, a credit line subtracts it. Example: debit USD 100.00 then
+                // credit USD 40.00 gives a USD balance of 60.00.
+                var isDebit = r.IsDebit == 1;
                 var signedOrig = isDebit ? origAmt.Value : -origAmt.Value;
                 doviz.TryGetValue(r.OriginalCurrency, out var cur);
                 cur += signedOrig;
@@ -1040,7 +1042,7 @@ public sealed class QueryService
             }
         }
 
-        if (rows.Count == 0)
+        if (!accounts.Any(a => a.Code.StartsWith('6') && a.Net != 0))
             rows.Add(new ReportRow { Name = "6'lı gelir/gider hesaplarında hareket bulunamadı. Tarih aralığını kontrol edin; kapanış yapılmış defterlerde 'Kapanış/devir fişlerini hariç tut' seçeneğini açık tutun." });
         return rows;
     }

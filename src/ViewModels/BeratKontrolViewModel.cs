@@ -386,8 +386,7 @@ public partial class BeratKontrolViewModel : ObservableObject, IRefreshable
                     var fileName = Path.GetFileName(file);
                     // Database rows are matched by file name alone, so the folder structure does
                     // not matter.
-                    _main.Query.UpdateBeratSignature(fileName, result);
-                    updated++;
+                    updated += _main.Query.UpdateBeratSignature(fileName, result);
                 }
             });
 

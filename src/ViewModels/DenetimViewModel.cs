@@ -30,7 +30,8 @@ public partial class DenetimViewModel : ObservableObject, IRefreshable
     public void Refresh()
     {
         if (_loadedOnce) return;
-        // The flag is set before loading starts, so later Refresh calls never start another load.
+        // The flag is set before loading starts, so later Refresh calls start no other load; a
+        // failed load clears it again.
         _loadedOnce = true;
         _ = LoadAsync();
     }
@@ -56,6 +57,12 @@ public partial class DenetimViewModel : ObservableObject, IRefreshable
             // back to "Tümü". Setting the property also runs ApplyFilter through the change hook.
             if (!CheckFilters.Contains(SelectedCheckFilter)) SelectedCheckFilter = "Tümü";
             ApplyFilter();
+        }
+        catch (Exception ex)
+        {
+            // The error is shown on the page, and the next visit runs the audit again.
+            _loadedOnce = false;
+            Summary = "Denetim çalıştırılamadı: " + ex.Message;
         }
         finally
         {

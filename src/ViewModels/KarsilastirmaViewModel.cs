@@ -52,7 +52,8 @@ public partial class KarsilastirmaViewModel(MainViewModel main) : ObservableObje
         var dlg = new OpenFileDialog { Filter = "E-Defter Veritabanı (*.db)|*.db", InitialDirectory = Database.DefaultFolder };
         if (dlg.ShowDialog() != true) return;
         // An existing entry is reused so the same file is not listed twice. If Scan does not
-        // accept the file, nothing changes.
+        // accept the file, or it is the open database (period 1), nothing changes.
+        if (string.Equals(dlg.FileName, main.Db.Path, StringComparison.OrdinalIgnoreCase)) return;
         var f = Databases.FirstOrDefault(x => string.Equals(x.Path, dlg.FileName, StringComparison.OrdinalIgnoreCase));
         if (f is null)
         {
