@@ -11,7 +11,7 @@ public static class DbCatalog
     /// Files in the default folder and any extra paths are merged; duplicates are dropped ignoring
     /// case, and paths that no longer exist are skipped.
     /// </summary>
-    public static List<FirmaDbInfo> Scan(IEnumerable<string> extraPaths = null)
+    public static List<FirmaDbInfo> Scan(IEnumerable<string>? extraPaths = null)
     {
         var paths = Directory.EnumerateFiles(Database.DefaultFolder, "*.db")
             .Concat(extraPaths ?? Enumerable.Empty<string>())

@@ -10,7 +10,7 @@ public static class PrintHelper
 {
     /// <summary>Başlık + sütun adları + satırlardan oluşan bir taslağı yazdırır.</summary>
     public static void PrintGrid(string title, string? subtitle,
-        IReadOnlyList<string> headers, System.Collections.Generic.IEnumerable<System.Collections.Generic.IReadOnlyList<object?>> rows)
+        IReadOnlyList<string> headers, IEnumerable<IReadOnlyList<object?>> rows)
     {
         // A null subtitle passes through the null-forgiving operator. The table builder checks it
         // with IsNullOrWhiteSpace, so a missing subtitle just drops the line.

@@ -16,7 +16,7 @@ namespace EdefterGoruntuleyici.ViewModels;
 public partial class ImportViewModel : ObservableObject, IRefreshable
 {
     private readonly MainViewModel _main;
-    private readonly EdefterGoruntuleyici.Services.ImportService _importService = new();
+    private readonly ImportService _importService = new();
 
     [ObservableProperty]
     [NotifyCanExecuteChangedFor(nameof(PickAndImportCommand))]
