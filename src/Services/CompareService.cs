@@ -87,8 +87,8 @@ public static class CompareService
                 // Aktif balances are shown as stored, while pasif balances are negated so that
                 // credit balances show as positive. For example, a stored Bakiye of -150000 kuruş
                 // appears as 1500.00 TL on the pasif side.
-                decimal? x1 = v1 ? (decimal)(isAktif ? a.Bakiye : -a.Bakiye) / 100m : null;
-                decimal? x2 = v2 ? (decimal)(isAktif ? b.Bakiye : -b.Bakiye) / 100m : null;
+                decimal? x1 = v1 ? (isAktif ? a.Bakiye : -a.Bakiye) / 100m : null;
+                decimal? x2 = v2 ? (isAktif ? b.Bakiye : -b.Bakiye) / 100m : null;
                 // An account that is zero or missing in both periods is left out of the table. A
                 // missing side counts as 0 for this test.
                 if ((x1 ?? 0) == 0 && (x2 ?? 0) == 0) continue;

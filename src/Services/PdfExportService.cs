@@ -146,12 +146,11 @@ public static class PdfExportService
         var numeric = new bool[headers.Count];
         for (int c = 0; c < headers.Count; c++)
         {
-            int col = c;
             // The type is taken from the first non-null value in the column, and rows shorter than
             // the header list count as null there. If every value is null, the column is treated
             // as text, and later cells of another type keep the alignment chosen by the first.
-            var first = data.Select(r => col < r.Count ? r[col] : null).FirstOrDefault(v => v is not null);
-            numeric[col] = first is decimal or int or long;
+            var first = data.Select(r => c < r.Count ? r[c] : null).FirstOrDefault(v => v is not null);
+            numeric[c] = first is decimal or int or long;
         }
 
         return Document.Create(doc =>
@@ -325,11 +324,10 @@ public static class PdfExportService
         var numeric = new bool[headers.Count];
         for (int c = 0; c < headers.Count; c++)
         {
-            int col2 = c;
             // The column type is detected the same way as in the flat table. Here text columns all
             // share one 1.8 width, and the first column is not treated specially.
-            var first = data.Select(r => col2 < r.Count ? r[col2] : null).FirstOrDefault(v => v is not null);
-            numeric[col2] = first is decimal or int or long;
+            var first = data.Select(r => c < r.Count ? r[c] : null).FirstOrDefault(v => v is not null);
+            numeric[c] = first is decimal or int or long;
         }
 
         col.Item().PaddingTop(4).Table(table =>

@@ -329,8 +329,8 @@ public sealed class QueryService
                 AccountName = string.IsNullOrEmpty(r.SubAccountName) ? r.MainAccountName : r.SubAccountName,
                 DocumentNumber = string.IsNullOrEmpty(r.DocumentNumber) ? r.DocumentRef : r.DocumentNumber,
                 Comment = r.Comment,
-                Debit = r.DebitK != 0 ? (decimal?)K(r.DebitK) : null,
-                Credit = r.CreditK != 0 ? (decimal?)K(r.CreditK) : null,
+                Debit = r.DebitK != 0 ? K(r.DebitK) : null,
+                Credit = r.CreditK != 0 ? K(r.CreditK) : null,
                 Balance = running,
                 OriginalAmount = origAmt,
                 OriginalCurrency = r.OriginalCurrency,
@@ -458,8 +458,8 @@ public sealed class QueryService
         {
             EntryId = r.EntryId, YevmiyeNo = r.YevmiyeNo, YevmiyeTarihi = r.YevmiyeTarihi,
             BelgeTuru = r.BelgeTuru, BelgeNo = r.BelgeNo, BelgeTarihi = r.BelgeTarihi, Aciklama = r.Aciklama,
-            Borc = r.DebitK != 0 ? (decimal?)K(r.DebitK) : null,
-            Alacak = r.CreditK != 0 ? (decimal?)K(r.CreditK) : null
+            Borc = r.DebitK != 0 ? K(r.DebitK) : null,
+            Alacak = r.CreditK != 0 ? K(r.CreditK) : null
         }).ToList();
     }
 
@@ -889,7 +889,7 @@ public sealed class QueryService
             {
                 // The aktif side shows debit−credit as is. The pasif side negates it so that
                 // credit balances read positive.
-                var displayAmount = isAktif ? net / 100m : -net / 100m;
+                var displayAmount = isAktif ? K(net) : -K(net);
                 if (displayAmount == 0) continue;
 
                 // Group headers come from the first two characters of the code. Items are sorted
@@ -908,8 +908,8 @@ public sealed class QueryService
             if (injectPL && plKurus != 0)
             {
                 rows.Add(new ReportRow { Code = "59", Name = "Dönem Net Kârı / Zararı (6-7'li hesaplardan hesaplanan)", IsHeader = true, Indent = 1 });
-                rows.Add(new ReportRow { Code = "590", Name = "Dönem Net Kârı (Zararı)", Amount = (decimal)plKurus / 100m, Indent = 2 });
-                sectionTotal += (decimal)plKurus / 100m;
+                rows.Add(new ReportRow { Code = "590", Name = "Dönem Net Kârı (Zararı)", Amount = K(plKurus), Indent = 2 });
+                sectionTotal += K(plKurus);
             }
 
             rows.Add(new ReportRow { Name = section.Title + " TOPLAMI", Amount = sectionTotal, IsTotal = true, Indent = 1 });
@@ -991,7 +991,7 @@ public sealed class QueryService
                 rows.Add(new ReportRow { Name = title, IsHeader = true });
                 foreach (var (code, name, net) in items)
                 {
-                    var amt = net / 100m;
+                    var amt = K(net);
                     rows.Add(new ReportRow { Code = code, Name = name, Amount = amt, Indent = 1 });
                     running += amt;
                 }
@@ -1033,7 +1033,7 @@ public sealed class QueryService
                 {
                     var g2 = code.Length >= 2 ? code[..2] : code;
                     if (g2 != currentGroup) { currentGroup = g2; rows.Add(new ReportRow { Code = g2, Name = Tdhp.GroupName(code), IsHeader = true, Indent = 1 }); }
-                    var amt = net / 100m;
+                    var amt = K(net);
                     rows.Add(new ReportRow { Code = code, Name = name, Amount = amt, Indent = 2 });
                     costTotal += amt;
                 }

@@ -17,7 +17,7 @@ public static class RatioService
         // Sums every balance whose main account code passes the filter and converts kuruş to TL;
         // empty codes are skipped so c[0] never throws. Example: 12345 kuruş becomes 123.45.
         decimal L(Func<string, bool> match) =>
-            (decimal)balances.Where(b => b.Key.Length > 0 && match(b.Key)).Sum(b => b.Value.Balance) / 100m;
+            balances.Where(b => b.Key.Length > 0 && match(b.Key)).Sum(b => b.Value.Balance) / 100m;
 
         var donenVarliklar = L(c => c[0] == '1');
         var duranVarliklar = L(c => c[0] == '2');

@@ -75,7 +75,7 @@ public static class WordExportService
 
         // Header cells are strings and do not change alignment; they use the alignment found from
         // the data rows.
-        AppendRow(sb, headers.Select(h => (object)h).ToList(), edges, numeric, bold: true);
+        AppendRow(sb, headers, edges, numeric, bold: true);
         foreach (var row in rows)
             AppendRow(sb, row, edges, numeric, bold: false);
     }

@@ -47,7 +47,7 @@ public partial class BilancoViewModel : ObservableObject, IRefreshable
     }
 
     private IEnumerable<IReadOnlyList<object?>> ExportRows()
-        => Rows.Select(r => (IReadOnlyList<object?>)new object?[] { r.Code, new string(' ', r.Indent * 4) + r.Name, (object?)r.Amount });
+        => Rows.Select(r => (IReadOnlyList<object?>)new object?[] { r.Code, new string(' ', r.Indent * 4) + r.Name, r.Amount });
 
     [RelayCommand]
     private void ExportExcel() => ExcelExportService.Export("Bilanço", new[] { "Kod", "Hesap / Grup", "Tutar" }, ExportRows());
