@@ -65,7 +65,7 @@ public sealed class AuditService
         var findings = new List<AuditFinding>();
         using var conn = _db.CreateConnection();
 
-        // Sayısa çevrilemeyen ve tarihi bozuk fişler başka denetimlerin
+        // Sayıya çevrilemeyen ve tarihi bozuk fişler başka denetimlerin
         // (sıra no, tarih) konusu; burada ordinal sıra no'ysa ve tarihi iyi
         // ise sırayı sorgula.
         var entries = conn.Query<(long Id, string EntryNumber, string EntryDate)>(
@@ -79,10 +79,10 @@ public sealed class AuditService
                 // Vouchers whose number is not an integer or whose date fails invariant-culture
                 // parsing are dropped here. They are ordered by numeric value, so "10" follows "9"
                 // rather than "1".
-                return (e.Id, e.EntryNumber, Numara: okOrd, Ord: ord, TarihOk: okTarih, Tarih: tarih,
+                return (e.Id, e.EntryNumber, NumaraOk: okOrd, Ord: ord, TarihOk: okTarih, Tarih: tarih,
                     EntryDate: e.EntryDate);
             })
-            .Where(e => e.Numara && e.TarihOk)
+            .Where(e => e.NumaraOk && e.TarihOk)
             .OrderBy(e => e.Ord)
             .ToList();
 
@@ -147,11 +147,11 @@ public sealed class AuditService
             });
         }
 
-        var dict = entries.Where(p => p.Sayisal).OrderBy(p => p.Num).ToList();
+        var sirali = entries.Where(p => p.Sayisal).OrderBy(p => p.Num).ToList();
 
         // The finding points at the first Id of the group. Which one that is depends on query
         // order, because OrderBy keeps the input order for equal keys.
-        foreach (var g in dict.GroupBy(p => p.Num).Where(g => g.Count() > 1).Take(MaxFindingsPerCheck))
+        foreach (var g in sirali.GroupBy(p => p.Num).Where(g => g.Count() > 1).Take(MaxFindingsPerCheck))
         {
             findings.Add(new AuditFinding
             {
@@ -167,10 +167,10 @@ public sealed class AuditService
         int atlananSayisi = 0;
         // Gaps have their own cap, separate from the non-numeric and duplicate lists. One call can
         // therefore return up to three times MaxFindingsPerCheck findings.
-        for (int i = 1; i < dict.Count && atlananSayisi < MaxFindingsPerCheck; i++)
+        for (int i = 1; i < sirali.Count && atlananSayisi < MaxFindingsPerCheck; i++)
         {
-            var onceki = dict[i - 1].Num;
-            var mevcut = dict[i].Num;
+            var onceki = sirali[i - 1].Num;
+            var mevcut = sirali[i].Num;
             // Duplicate numbers sit next to each other with equal Num and fail this test, so they
             // never count as gaps.
             if (mevcut > onceki + 1)
@@ -182,9 +182,9 @@ public sealed class AuditService
                 {
                     Check = "Yevmiye sıra numarası",
                     Severity = "Uyarı",
-                    EntryId = dict[i].Id,
-                    EntryNumber = dict[i].Raw,
-                    Date = dict[i].EntryDate,
+                    EntryId = sirali[i].Id,
+                    EntryNumber = sirali[i].Raw,
+                    Date = sirali[i].EntryDate,
                     Description = fark == 1
                         ? $"Atlanan yevmiye numarası: {onceki + 1}"
                         : $"Atlanan yevmiye numaraları: {onceki + 1} - {mevcut - 1} ({fark} adet)",

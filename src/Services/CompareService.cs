@@ -65,7 +65,7 @@ public static class CompareService
         Tdhp.Section[] sections, bool isAktif,
         long plKurus1, long plKurus2)
     {
-        decimal S1 = 0, S2 = 0;
+        decimal s1 = 0, s2 = 0;
         foreach (var sec in sections)
         {
             var kodlar = bal1.Keys.Union(bal2.Keys)
@@ -119,9 +119,9 @@ public static class CompareService
                 g1 += plKurus1 / 100m; g2 += plKurus2 / 100m;
             }
             rows.Add(new CompareRow { Name = sec.Title + " TOPLAMI", Amount1 = g1, Amount2 = g2, IsTotal = true, Indent = 1 });
-            S1 += g1; S2 += g2;
+            s1 += g1; s2 += g2;
         }
-        return (S1, S2);
+        return (s1, s2);
     }
 
     /// <summary>Gelir tablosu tek tabloda iki dönemi yan yana gösterir. Geleneksel grup başlıkları/toplamları
@@ -138,7 +138,7 @@ public static class CompareService
         // groups. Nets are signed, so expense groups reduce the total.
         decimal run1 = 0, run2 = 0;
 
-        void VL(string title, string prefix, string? subtotalTitle = null)
+        void Group(string title, string prefix, string? subtotalTitle = null)
         {
             // Only codes that are nonzero in at least one period are listed. The prefix is matched
             // with StartsWith, so "60" covers 600, 601 and so on.
@@ -164,16 +164,16 @@ public static class CompareService
                 rows.Add(new CompareRow { Name = subtotalTitle, Amount1 = run1, Amount2 = run2, IsTotal = true });
         }
 
-        VL("A. BRÜT SATIŞLAR", "60");
-        VL("B. SATIŞ İNDİRİMLERİ (-)", "61", "NET SATIŞLAR");
-        VL("C. SATIŞLARIN MALİYETİ (-)", "62", "BRÜT SATIŞ KÂRI VEYA ZARARI");
-        VL("D. FAALİYET GİDERLERİ (-)", "63", "FAALİYET KÂRI VEYA ZARARI");
-        VL("E. DİĞER FAALİYETLERDEN OLAĞAN GELİR VE KÂRLAR", "64");
-        VL("F. DİĞER FAALİYETLERDEN OLAĞAN GİDER VE ZARARLAR (-)", "65");
-        VL("G. FİNANSMAN GİDERLERİ (-)", "66", "OLAĞAN KÂR VEYA ZARAR");
-        VL("H. OLAĞANDIŞI GELİR VE KÂRLAR", "67");
-        VL("I. OLAĞANDIŞI GİDER VE ZARARLAR (-)", "68", "DÖNEM KÂRI VEYA ZARARI");
-        VL("J. DÖNEM KÂRI VERGİ VE DİĞER YASAL YÜKÜMLÜLÜK KARŞILIKLARI (-)", "69", "DÖNEM NET KÂRI VEYA ZARARI");
+        Group("A. BRÜT SATIŞLAR", "60");
+        Group("B. SATIŞ İNDİRİMLERİ (-)", "61", "NET SATIŞLAR");
+        Group("C. SATIŞLARIN MALİYETİ (-)", "62", "BRÜT SATIŞ KÂRI VEYA ZARARI");
+        Group("D. FAALİYET GİDERLERİ (-)", "63", "FAALİYET KÂRI VEYA ZARARI");
+        Group("E. DİĞER FAALİYETLERDEN OLAĞAN GELİR VE KÂRLAR", "64");
+        Group("F. DİĞER FAALİYETLERDEN OLAĞAN GİDER VE ZARARLAR (-)", "65");
+        Group("G. FİNANSMAN GİDERLERİ (-)", "66", "OLAĞAN KÂR VEYA ZARAR");
+        Group("H. OLAĞANDIŞI GELİR VE KÂRLAR", "67");
+        Group("I. OLAĞANDIŞI GİDER VE ZARARLAR (-)", "68", "DÖNEM KÂRI VEYA ZARARI");
+        Group("J. DÖNEM KÂRI VERGİ VE DİĞER YASAL YÜKÜMLÜLÜK KARŞILIKLARI (-)", "69", "DÖNEM NET KÂRI VEYA ZARARI");
         return rows;
     }
 

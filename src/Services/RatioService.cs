@@ -9,10 +9,10 @@ namespace EdefterGoruntuleyici.Services;
 /// </summary>
 public static class RatioService
 {
-    /// <param name="balances">Ana hesap → (bilanço tarafı 'A'/'P', net bakiye kuruş)</param>
-    public static List<RatioRow> Compute(Dictionary<string, (string Side, long Balance)> balances)
+    /// <param name="balances">Ana hesap → (hesap adı, net bakiye kuruş)</param>
+    public static List<RatioRow> Compute(Dictionary<string, (string Name, long Balance)> balances)
     {
-        const int mangLow = 50, mangHigh = 70;
+        const int dusukBorcluluk = 50, ortaBorcluluk = 70;
 
         // Sums every balance whose main account code passes the filter and converts kuruş to TL;
         // empty codes are skipped so c[0] never throws. Example: 12345 kuruş becomes 123.45.
@@ -70,7 +70,7 @@ public static class RatioService
             // A null value fails both patterns and falls through to "Yüksek borçluluk"; Oran then
             // replaces the comment because the value is null.
             Oran("Finansal Kaldıraç", "Yabancı Kaynaklar / Aktif Toplamı", v, true,
-                v is <= mangLow ? "Düşük borçluluk" : v is <= mangHigh ? "Orta borçluluk" : "Yüksek borçluluk");
+                v is <= dusukBorcluluk ? "Düşük borçluluk" : v is <= ortaBorcluluk ? "Orta borçluluk" : "Yüksek borçluluk");
         }
         Oran("Özkaynak Oranı", "Özkaynaklar / Aktif Toplamı", Pct(ozKaynaklar, aktifToplam), true,
             "Özkaynakların varlıkları karşılama düzeyi");

@@ -159,7 +159,7 @@ public partial class BeratKontrolViewModel : ObservableObject, IRefreshable
         int miss = Rows.Count(r => r.YevmiyeKind == "missing" || r.KebirKind == "missing");
         int xOk = Rows.Count(r => r.YevmiyeImzaKind == "ok" || r.KebirImzaKind == "ok");
         int xFail = Rows.Count(r => r.YevmiyeImzaKind == "fail" || r.KebirImzaKind == "fail");
-        var kaynakZet = gibCount > 0
+        var kaynakOzet = gibCount > 0
             ? $"{gibCount} ayın son günü resmi GİB takviminden"
             : "GİB verisi yok — 'GİB Takviminden Güncelle' ile resmi tarihleri çekebilirsiniz";
 
@@ -167,7 +167,7 @@ public partial class BeratKontrolViewModel : ObservableObject, IRefreshable
                   $"XAdES geçerli: {xOk}   geçersiz: {xFail}   |   " +
                   $"Tercih: {(GeciciVergiTercihi ? "Geçici vergi dönemleri" : "Aylık")}   |   " +
                   $"Mükellef: {(kurumlar ? "Kurumlar vergisi" : "Gelir vergisi")}   |   " +
-                  kaynakZet;
+                  kaynakOzet;
     }
 
     /// <summary>
@@ -243,7 +243,7 @@ public partial class BeratKontrolViewModel : ObservableObject, IRefreshable
         return dto.ToString("dd.MM.yyyy HH:mm");
     }
 
-    private static (string Text, string Title, string Kind) Evaluate(
+    private static (string Text, string Status, string Kind) Evaluate(
         Dictionary<(string, string), BeratInfoRow> berats, string month, string type, DateTime deadline)
     {
         if (!berats.TryGetValue((month, type), out var b))

@@ -79,11 +79,11 @@ public partial class DenetimViewModel : ObservableObject, IRefreshable
         // Severity counts cover all findings, not only the filtered rows; the filtered row count
         // appears separately in parentheses.
         int hata = _all.Count(f => f.Severity == "Hata");
-        int uyarı = _all.Count(f => f.Severity == "Uyarı");
+        int uyari = _all.Count(f => f.Severity == "Uyarı");
         int bilgi = _all.Count(f => f.Severity == "Bilgi");
         Summary = _all.Count == 0
             ? "Hiçbir kontrolde bulgu yok."
-            : $"{_all.Count:N0} bulgu   |   Hata: {hata}   Uyarı: {uyarı}   Bilgi: {bilgi}"
+            : $"{_all.Count:N0} bulgu   |   Hata: {hata}   Uyarı: {uyari}   Bilgi: {bilgi}"
               + (SelectedCheckFilter == "Tümü" ? "" : $"   |   Filtre: {SelectedCheckFilter} ({Rows.Count})");
     }
 
