@@ -36,13 +36,13 @@ public sealed class BeratRow
     /// <summary>Yevmiye UUID.</summary>
     public string YevmiyeUuid { get; set; } = "";
 
-    /// <summary>UUID kebir.</summary>
+    /// <summary>Kebir UUID.</summary>
     public string KebirUuid { get; set; } = "";
 
     /// <summary>Yevmiye berat no.</summary>
     public string YevmiyeBeratNo { get; set; } = "";
 
-    /// <summary>Berat no kebir.</summary>
+    /// <summary>Kebir berat no.</summary>
     public string KebirBeratNo { get; set; } = "";
 
     /// <summary>Yevmiye mükellef onay tarihi.</summary>

@@ -43,7 +43,7 @@ public static class PdfExportService
     // ------------------------------------------------------------------
 
     /// <summary>
-    /// Rapor belgesini bir önizleme penceresi içinde gösterir. Hemen boş açılır,
+    /// Tabloyu/listeyi bir önizleme penceresi içinde gösterir. Hemen boş açılır,
     /// PDF arka planda üretilip hazır olunca gösterilir.
     /// </summary>
     public static void Preview(string title, string subtitle,

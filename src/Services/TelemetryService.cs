@@ -20,7 +20,7 @@ public static class TelemetryService
     {
         try
         {
-            // Settings are reloaded on every call, so a toggle made in Ajanlar takes effect at the
+            // Settings are reloaded on every call, so a toggle made in Ayarlar takes effect at the
             // next startup ping.
             var settings = AppSettings.Load();
             if (!settings.TelemetryEnabled) return; // kullanıcı kapattıysa göndermiyoruz
